@@ -91,18 +91,18 @@ namespace PeltaTro
 
         protected override void Initialize()
         {
-            // Reuses the gamer services component held by SolbezoGame when there is one;
+            // Reuses the gamer services component held by OpacsGame when there is one;
             // otherwise a new one is added before base.Initialize.
-            if (SolbezoGame.GamerServices == null)
+            if (OpacsGame.GamerServices == null)
             {
                 Components.Add(new GamerServicesComponent(this));
             }
 
             base.Initialize();
 
-            if (SolbezoGame.GamerServices != null)
+            if (OpacsGame.GamerServices != null)
             {
-                Components.Add(SolbezoGame.GamerServices);
+                Components.Add(OpacsGame.GamerServices);
             }
         }
 

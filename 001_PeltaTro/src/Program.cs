@@ -1,5 +1,5 @@
 /*
- * Entry point that starts the game by calling SolbezoGame.Run with SolbezoGame as the type to
+ * Entry point that starts the game by calling OpacsGame.Run with OpacsGame as the type to
  * run.
  */
 using Microsoft.Xna.Framework;
@@ -17,7 +17,7 @@ namespace PeltaTro
         /// <param name="args">Any args set with the game startup</param>
         public static void Main(string[] args)
         {
-            SolbezoGame.Run<SolbezoGame>();
+            OpacsGame.Run<OpacsGame>();
         }
     }
 }

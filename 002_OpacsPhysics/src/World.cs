@@ -113,16 +113,15 @@ namespace OpacsPhysics
 				}
 
 				destDest.X += offsetX;
-				destDest.Y -= (offsetY * 2);
+				destDest.Y -= offsetY;
 				foreach (var tile in breakTiles)
 				{
 					if (destDest.Contains((int)tile.Position.X, (int)tile.Position.Y))
 						toRemove.Add(tile);
 				}
 
-				// Moves it from 272 above to 272 below. Four times 136 is 544. That is twice the
-				// 136 offset, with no use of the centre.
-				destDest.Y += (offsetY * 4);
+				// Moves it from 136 above to 136 below, with no use of the centre.
+				destDest.Y += (offsetY * 2);
 				foreach (var tile in breakTiles)
 				{
 					if (destDest.Contains((int)tile.Position.X, (int)tile.Position.Y))

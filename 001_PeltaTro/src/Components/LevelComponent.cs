@@ -1076,7 +1076,7 @@ namespace PeltaTro.Components {
 
         private void RootDisplay_TransitionComplete(object sender, 
             TransitionEventArgs e) {
-            if (e.Mode == TransitionManager.TransitionMode.Entering) {
+            if (e.Mode == TransitionManager.TransitionMode.Normal) {
                 displayCountdown.Go();
             }
         }
@@ -1164,7 +1164,7 @@ namespace PeltaTro.Components {
             TransitionEventArgs e) {
 
             // only the first two need handling
-            if (e.Mode == TransitionManager.TransitionMode.Entering) {
+            if (e.Mode == TransitionManager.TransitionMode.Normal) {
                 geyserTransition.Exit();
             }
             if (e.Mode == TransitionManager.TransitionMode.Off) {

@@ -569,16 +569,16 @@ namespace PeltaTro.Components
         private void DoSfx()
         {
             // Look for landing:
-            if (previousState == PlayerEntity.MotionState.JumpCrest)
+            if (previousState == PlayerEntity.MotionState.Falling)
             {
                 // A landing is a change from JumpCrest to Standing or Walking.
-                if (playerEntity.State == PlayerEntity.MotionState.Standing)
+                if (playerEntity.State == PlayerEntity.MotionState.Idling)
                 {
                     landSound.Play(Game.GameSettings.SoundEffectVolume, 0, 0);
                 }
                 else
                 {
-                    if (playerEntity.State == PlayerEntity.MotionState.Walking)
+                    if (playerEntity.State == PlayerEntity.MotionState.Running)
                     {
                         landSound.Play(Game.GameSettings.SoundEffectVolume, 0, 0);
                     }
@@ -586,13 +586,13 @@ namespace PeltaTro.Components
             }
 
             // Look for walljump:
-            if (previousState == PlayerEntity.MotionState.WallSurfingLeft ||
-                previousState == PlayerEntity.MotionState.WallSurfingRight)
+            if (previousState == PlayerEntity.MotionState.Gripping ||
+                previousState == PlayerEntity.MotionState.Climbing)
             {
                 // A change from wall sliding to Walking or JumpingAirborne counts as a wall jump
                 // and plays at half volume.
-                if (playerEntity.State == PlayerEntity.MotionState.Walking ||
-                    playerEntity.State == PlayerEntity.MotionState.JumpingAirborne)
+                if (playerEntity.State == PlayerEntity.MotionState.Running ||
+                    playerEntity.State == PlayerEntity.MotionState.Gliding)
                 {
                     wallJumpSound.Play(Game.GameSettings.SoundEffectVolume * 0.5f, 0, 0);
                 }
@@ -610,15 +610,15 @@ namespace PeltaTro.Components
             switch (playerEntity.State)
             {
                 // This would catch a transition from moving to standing
-                case PlayerEntity.MotionState.Standing:
+                case PlayerEntity.MotionState.Idling:
                     isBlurred = false; // Reset the blur
 
                     // Clips are forced only on entering a state, so animations are not restarted
                     // every frame.
-                    if (previousState != PlayerEntity.MotionState.Standing)
+                    if (previousState != PlayerEntity.MotionState.Idling)
                     {
                         bool blend = false;
-                        if (previousState == PlayerEntity.MotionState.Walking)
+                        if (previousState == PlayerEntity.MotionState.Running)
                         {
                             blend = true;
                         }
@@ -627,15 +627,15 @@ namespace PeltaTro.Components
                             blend, true);
                     }
 
-                    previousState = PlayerEntity.MotionState.Standing;
+                    previousState = PlayerEntity.MotionState.Idling;
                     break;
 
                 // This would catch a transition from standing to moving
-                case PlayerEntity.MotionState.Walking:
-                    if (previousState != PlayerEntity.MotionState.Walking)
+                case PlayerEntity.MotionState.Running:
+                    if (previousState != PlayerEntity.MotionState.Running)
                     {
                         bool blend = false;
-                        if (previousState == PlayerEntity.MotionState.Standing)
+                        if (previousState == PlayerEntity.MotionState.Idling)
                         {
                             blend = true;
                         }
@@ -644,11 +644,11 @@ namespace PeltaTro.Components
                             blend, true);
                     }
 
-                    previousState = PlayerEntity.MotionState.Walking;
+                    previousState = PlayerEntity.MotionState.Running;
                     break;
 
-                case PlayerEntity.MotionState.Falling:
-                    if (previousState != PlayerEntity.MotionState.Falling)
+                case PlayerEntity.MotionState.Rising:
+                    if (previousState != PlayerEntity.MotionState.Rising)
                     {
                         int clip = (int)PlayerAnimationState.Jump;
                         
@@ -663,55 +663,55 @@ namespace PeltaTro.Components
                         animationPlayer.ForceAnimationClip(clip, true, false);
                     }
 
-                    previousState = PlayerEntity.MotionState.Falling;
+                    previousState = PlayerEntity.MotionState.Rising;
                     break;
 
                 // There is no transition going to jumping, but we will see airborne falling after the
                 // jump fades
-                case PlayerEntity.MotionState.JumpCrest:
+                case PlayerEntity.MotionState.Falling:
                     isBlurred = false; // Reset the blur
 
-                    if (previousState != PlayerEntity.MotionState.JumpCrest)
+                    if (previousState != PlayerEntity.MotionState.Falling)
                     {
                         animationPlayer.ForceAnimationClip((int)PlayerAnimationState.Crest, true, false);
                     }
 
                     // The geyser flag ends at the crest so later plain falls use the normal clip.
                     geyserJump = false;
-                    previousState = PlayerEntity.MotionState.JumpCrest;
+                    previousState = PlayerEntity.MotionState.Falling;
                     break;
 
-                case PlayerEntity.MotionState.WallSurfingLeft:
+                case PlayerEntity.MotionState.Gripping:
                     isBlurred = false; // Reset the blur
 
-                    if (previousState != PlayerEntity.MotionState.WallSurfingLeft)
+                    if (previousState != PlayerEntity.MotionState.Gripping)
                     {
                         animationPlayer.ForceAnimationClip((int)PlayerAnimationState.SlideLeft, false, false);
                     }
 
-                    previousState = PlayerEntity.MotionState.WallSurfingLeft;
+                    previousState = PlayerEntity.MotionState.Gripping;
                     break;
 
-                case PlayerEntity.MotionState.WallSurfingRight:
+                case PlayerEntity.MotionState.Climbing:
                     isBlurred = false; // Reset the blur
 
-                    if (previousState != PlayerEntity.MotionState.WallSurfingRight)
+                    if (previousState != PlayerEntity.MotionState.Climbing)
                     {
                         animationPlayer.ForceAnimationClip((int)PlayerAnimationState.SlideRight, false, true);
                     }
 
-                    previousState = PlayerEntity.MotionState.WallSurfingRight;
+                    previousState = PlayerEntity.MotionState.Climbing;
                     break;
 
-                case PlayerEntity.MotionState.JumpingAirborne:
+                case PlayerEntity.MotionState.Gliding:
                     isBlurred = false; // Reset the blur
 
-                    if (previousState != PlayerEntity.MotionState.JumpingAirborne)
+                    if (previousState != PlayerEntity.MotionState.Gliding)
                     {
                         animationPlayer.ForceAnimationClip((int)PlayerAnimationState.Fall, true, true);
                     }
 
-                    previousState = PlayerEntity.MotionState.JumpingAirborne;
+                    previousState = PlayerEntity.MotionState.Gliding;
                     break;
             }
 
@@ -837,8 +837,8 @@ namespace PeltaTro.Components
             Rectangle destRectPlayer = new Rectangle((int)playerEntity.Position.X - 64 + (int)Game.CameraOffset.X,
                 (int)playerEntity.Position.Y - 64 + (int)Game.CameraOffset.Y - 12, 128, 128);
 
-            if (playerEntity.State == PlayerEntity.MotionState.WallSurfingLeft ||
-                playerEntity.State == PlayerEntity.MotionState.WallSurfingRight)
+            if (playerEntity.State == PlayerEntity.MotionState.Gripping ||
+                playerEntity.State == PlayerEntity.MotionState.Climbing)
             {
                 // While wall sliding the sprite is shifted 33 pixels away from the facing
                 // direction to touch the wall.
@@ -894,8 +894,8 @@ namespace PeltaTro.Components
                 Vector2 blurPosition = playerEntity.Position;
 
                 // Adjust for wall slide jump
-                if (playerEntity.State == PlayerEntity.MotionState.WallSurfingLeft ||
-                    playerEntity.State == PlayerEntity.MotionState.WallSurfingRight)
+                if (playerEntity.State == PlayerEntity.MotionState.Gripping ||
+                    playerEntity.State == PlayerEntity.MotionState.Climbing)
                 {
                     int amount = 33;
                     if (faceRight)
@@ -920,8 +920,8 @@ namespace PeltaTro.Components
                     Vector2 blurPosition = playerEntity.Position;
 
                     // Adjust for wall slide jump
-                    if (playerEntity.State == PlayerEntity.MotionState.WallSurfingLeft ||
-                        playerEntity.State == PlayerEntity.MotionState.WallSurfingRight)
+                    if (playerEntity.State == PlayerEntity.MotionState.Gripping ||
+                        playerEntity.State == PlayerEntity.MotionState.Climbing)
                     {
                         int amount = 33;
                         if (faceRight)

@@ -5,10 +5,10 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using SolbezoData;
+using OpacsData;
 using PeltaTro.Components;
 using PeltaTro.Utilities;
-using SolbezoPhysics.Managers;
+using OpacsPhysics;
 using System;
 #endregion
 
@@ -47,7 +47,7 @@ namespace PeltaTro.Screens
         IInputService input;
         TransitionManager transition;
 
-        public override void Initialize( SolbezoGame game )
+        public override void Initialize( OpacsGame game )
         {
             base.Initialize( game );
 
@@ -138,8 +138,8 @@ namespace PeltaTro.Screens
                         // and the skinned mesh needs depth testing.
                         if( opacSentir != null )
                         {
-                            game.GraphicsDevice.RenderState.AlphaBlendEnable = true;
-                            game.GraphicsDevice.RenderState.DepthBufferEnable = true;
+                            game.GraphicsDevice.BlendState = BlendState.AlphaBlend;
+                            game.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
                             // draw the model
                             Matrix[] bones = animationPlayer.GetSkinTransforms();
                             foreach( ModelMesh mesh in opacSentir.Meshes )

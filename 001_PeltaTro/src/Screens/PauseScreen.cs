@@ -8,9 +8,9 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using PeltaTro;
 using PeltaTro.Components;
-using SolbezoData;
+using OpacsData;
 using PeltaTro.Utilities;
-using SolbezoPhysics.Managers;
+using OpacsPhysics;
 #endregion
 namespace PeltaTro.Screens
 {
@@ -124,7 +124,7 @@ namespace PeltaTro.Screens
         /// The input and player services must be registered before this screen is initialised. Each
         /// one throws if it is missing.
         /// </summary>
-        public override void Initialize( SolbezoGame game )
+        public override void Initialize( OpacsGame game )
         {
             base.Initialize( game );
 
@@ -157,7 +157,7 @@ namespace PeltaTro.Screens
 
         public override void LoadContent( )
         {
-            font = content.Load<SpriteFont>( "Content/Fonts/labelFont" );
+            font = content.Load<SpriteFont>( "Content/Fonts/LabelFont" );
             titleFont = content.Load<SpriteFont>( "Content/Fonts/MenuFont" );
             black = content.Load<Texture2D>( "Content/Textures/Black" );
 

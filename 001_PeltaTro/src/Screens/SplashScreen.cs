@@ -89,7 +89,7 @@ namespace PeltaTro.Screens
         /// <summary>
         /// Initializes the splash screen
         /// </summary>
-        public override void Initialize(SolbezoGame game)
+        public override void Initialize(OpacsGame game)
         {
             base.Initialize(game);
 
