@@ -817,7 +817,7 @@ namespace PeltaTro
         {
             GraphicsDevice.Clear(Color.Black);
 
-            spriteBatch.Begin();
+            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
 
             if (this.auxilliaryScreen != null)
             {

@@ -1,0 +1,119 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using KeyboardPad;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace PeltaTro.Tests
+{
+    [CollectionDefinition("Game")]
+    public class GameCollection
+    {
+    }
+
+    /// <summary>
+    /// Runs the keyboard-pad game frame by frame the way its run loop does (SDL events, then a
+    /// tick) and types on its window with xdotool, as a player would.
+    /// </summary>
+    public sealed class GameDriver : IDisposable
+    {
+        [DllImport("libSDL2-2.0.so.0")] static extern void SDL_ShowWindow(IntPtr window);
+
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        readonly object platform;
+        readonly MethodInfo pumpEvents;
+
+        public KeyboardPadGame Game { get; }
+
+        public GameDriver(bool skipSplash = true)
+        {
+            Game = new KeyboardPadGame();
+            platform = Get(Game, "Platform");
+            pumpEvents = platform.GetType().GetMethod("SdlRunLoop", Any);
+            Frames(1);
+            SDL_ShowWindow(Game.Window.Handle);
+            Frames(5);
+            Xdotool("search --sync --pid " + Environment.ProcessId + " windowfocus --sync");
+            Frames(5);
+            Assert.True(Game.IsActive);
+            if (skipSplash)
+            {
+                Press("z");
+                Frames(150);
+                Assert.Equal("Zone0Level0", Get(Game, "currentLevel"));
+            }
+        }
+
+        public bool IsExiting
+        {
+            get { return (int)Get(platform, "_isExiting") > 0; }
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count && !IsExiting; i++)
+            {
+                pumpEvents.Invoke(platform, null);
+                Game.RunOneFrame();
+            }
+        }
+
+        /// <summary>
+        /// Holds an xdotool key name (z, x, c, v, Return, Left…) for a few frames, then lets go.
+        /// </summary>
+        public void Press(string key, int holdFrames = 4)
+        {
+            Down(key);
+            Frames(holdFrames);
+            Up(key);
+            Frames(4);
+        }
+
+        public void Down(string key)
+        {
+            Xdotool("keydown " + key);
+        }
+
+        public void Up(string key)
+        {
+            Xdotool("keyup " + key);
+        }
+
+        /// <summary>
+        /// Puts the player's feet on the floor at a world point and lets it settle.
+        /// </summary>
+        public void Teleport(float x, float y)
+        {
+            Game.World.SpawnPlayer(new Vector2(x - 32, y - 53));
+            Frames(10);
+        }
+
+        public static object Get(object target, string name)
+        {
+            var type = target as Type ?? target.GetType();
+            for (; type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, Any);
+                if (field != null)
+                    return field.GetValue(target is Type ? null : target);
+                var property = type.GetProperty(name, Any);
+                if (property != null)
+                    return property.GetValue(target is Type ? null : target);
+            }
+            throw new MissingMemberException(name);
+        }
+
+        static void Xdotool(string args)
+        {
+            using var process = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false });
+            process.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Game.Dispose();
+        }
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Media;
+using PeltaTro.Components;
+using PeltaTro.Elements;
+using PeltaTro.Screens;
+using Xunit;
+
+namespace PeltaTro.Tests
+{
+    [Collection("Game")]
+    public class HubTests
+    {
+        static object Get(object o, string name) => GameDriver.Get(o, name);
+
+        [Fact]
+        public void SplashFadesInPromptsAndStartsTheHub()
+        {
+            using var d = new GameDriver(skipSplash: false);
+            var splash = Get(d.Game, "auxilliaryScreen");
+            Assert.IsType<SplashScreen>(splash);
+            d.Frames(150);
+            Assert.False((bool)Get(splash, "showIcon"));
+            d.Frames(150);
+            Assert.True((bool)Get(splash, "showIcon"));
+            Assert.Null(Get(d.Game, "currentLevel"));
+            d.Press("z");
+            d.Frames(90);
+            Assert.Null(Get(d.Game, "auxilliaryScreen"));
+            Assert.Equal("Zone0Level0", Get(d.Game, "currentLevel"));
+            Assert.Equal(OpacsGame.OpacMusic1, Get(d.Game, "currentSongId"));
+            Assert.Equal(1f, d.Game.Alpha);
+        }
+
+        [Fact]
+        public void WalkingToStartGameShowsItsDoorAndXLoadsZone1Corridor()
+        {
+            using var d = new GameDriver();
+            var doors = (DoorsComponent)Get(d.Game, "doors");
+            Assert.Null(doors.IntersectedDoor);
+            d.Down("Right");
+            for (int i = 0; i < 200 && doors.IntersectedDoor == null; i++)
+                d.Frames(1);
+            d.Up("Right");
+            Assert.Equal(DoorType.StartGameDoor, doors.IntersectedDoor.Type);
+            d.Press("x");
+            d.Frames(90);
+            Assert.Equal("Zone1Corridor", Get(d.Game, "currentLevel"));
+            var level = (LevelComponent)Get(d.Game, "level");
+            Assert.Equal("Zone1Corridor", level.Level.Name);
+            Assert.Equal(level.SpawnPoints[0].Location.X + 32, d.Game.World.Player.Position.X);
+            Assert.False(doors.Visible);
+        }
+
+        [Fact]
+        public void OptionsKeepWithAAndDropWithB()
+        {
+            using var d = new GameDriver();
+            d.Teleport(1888, 1056);
+            d.Press("x");
+            Assert.IsType<OptionsScreen>(Get(d.Game, "auxilliaryScreen"));
+            d.Frames(40);
+            d.Press("Left");
+            d.Press("Left");
+            d.Press("Down");
+            d.Press("Left");
+            d.Press("z");
+            d.Frames(40);
+            Assert.Null(Get(d.Game, "auxilliaryScreen"));
+            Assert.Equal(0.8f, d.Game.GameSettings.MusicVolume, 3);
+            Assert.Equal(0.9f, d.Game.GameSettings.SoundEffectVolume, 3);
+            Assert.Equal(0.8f, MediaPlayer.Volume, 3);
+
+            d.Press("x");
+            d.Frames(40);
+            d.Press("Right");
+            d.Press("c");
+            d.Frames(40);
+            Assert.Null(Get(d.Game, "auxilliaryScreen"));
+            Assert.Equal(0.8f, d.Game.GameSettings.MusicVolume, 3);
+        }
+
+        [Fact]
+        public void CreditsCloseOnBAndTheTitleMusicReturns()
+        {
+            using var d = new GameDriver();
+            d.Teleport(1632, 1056);
+            d.Press("x");
+            Assert.IsType<CreditsScreen>(Get(d.Game, "auxilliaryScreen"));
+            Assert.Equal(OpacsGame.OpacMusic7, Get(d.Game, "currentSongId"));
+            d.Frames(40);
+            d.Press("c");
+            d.Frames(40);
+            Assert.Null(Get(d.Game, "auxilliaryScreen"));
+            Assert.Equal(OpacsGame.OpacMusic1, Get(d.Game, "currentSongId"));
+        }
+
+        [Fact]
+        public void QuitAsksFirstThenLeaves()
+        {
+            using var d = new GameDriver();
+            d.Teleport(3040, 1056);
+            d.Press("x");
+            Assert.NotNull(Get(d.Game, "quitGameMessageScreen"));
+            d.Frames(30);
+            d.Press("c");
+            d.Frames(40);
+            Assert.Null(Get(d.Game, "quitGameMessageScreen"));
+            Assert.False(d.IsExiting);
+            d.Press("x");
+            d.Frames(30);
+            d.Press("z");
+            d.Frames(40);
+            Assert.True(d.IsExiting);
+        }
+
+        [Fact]
+        public void PurchaseSignsInButStaysInTrial()
+        {
+            using var d = new GameDriver();
+            d.Teleport(2144, 1056);
+            var doors = (DoorsComponent)Get(d.Game, "doors");
+            Assert.Equal(DoorType.PurchaseDoor, doors.IntersectedDoor.Type);
+            d.Press("x");
+            d.Frames(10);
+            Assert.NotNull(Gamer.SignedInGamers[Microsoft.Xna.Framework.PlayerIndex.One]);
+            var purchaser = Get(d.Game, "purchaser");
+            Assert.False((bool)Get(purchaser, "isPurchasing"));
+            Assert.True(Guide.IsTrialMode);
+            Assert.Equal(DoorType.PurchaseDoor, doors.IntersectedDoor.Type);
+        }
+
+        [Fact]
+        public void HubCoreOpensItsLoreAndAClosesIt()
+        {
+            using var d = new GameDriver();
+            var level = (LevelComponent)Get(d.Game, "level");
+            d.Teleport(1312, 352);
+            Assert.True(level.CoreLit);
+            d.Press("x");
+            Assert.True(d.Game.LoreActive);
+            Assert.Equal(level.Level.LoreData, ((LoreScreen)Get(d.Game, "loreScreen")).LoreText);
+            d.Frames(40);
+            d.Press("z");
+            d.Frames(40);
+            Assert.False(d.Game.LoreActive);
+        }
+    }
+}
