@@ -12,6 +12,7 @@ using PeltaTro.Components;
 using PeltaTro.Elements;
 using PeltaTro.Screens;
 using PeltaTro.Utilities;
+using PeltaTro.Storage;
 using OpacsPhysics;
 
 namespace PeltaTro
@@ -27,6 +28,8 @@ namespace PeltaTro
         public static readonly int OpacMusic7 = 6;
 
         public static Random random = new Random();
+
+        private const string SettingsFile = "Settings.xml";
 
         private TransitionManager transition = new TransitionManager();
 
@@ -484,6 +487,7 @@ namespace PeltaTro
             GamerServices = new GamerServicesComponent(this);
             Components.Add(GamerServices);
             GamerServices.Initialize();
+            SettingsStorage.Initialize();
 
             player.StormpodDetonated += new EventHandler<StormpodEventArgs>(Player_StormpodDetonated);
 
@@ -555,6 +559,7 @@ namespace PeltaTro
         {
             if (sender is SplashScreen)
             {
+                GameSettings = SettingsStorage.LoadSettings(SettingsFile);
                 player.Enabled = true;
                 PlaySong(OpacMusic1);
                 currentLevel = "Zone0Level0";
@@ -565,6 +570,14 @@ namespace PeltaTro
             if (currentLevel == "CreditScreen")
             {
                 GoLevel(0);
+            }
+            if (sender is OptionsScreen)
+            {
+                SettingsStorage.SaveSettings(GameSettings, SettingsFile);
+            }
+            if (sender is EndOfTrialScreen)
+            {
+                Exit();
             }
             this.auxilliaryScreen.ScreenDied -= AuxilliaryScreen_ScreenDied;
             this.auxilliaryScreen = null;
@@ -587,7 +600,13 @@ namespace PeltaTro
             }
             else if (quitGameMessageScreen != null)
             {
-                if (e.Result == PeltaTro.Screens.MessageBoxEventArgs.Yes) // Yes
+                if (e.Result == PeltaTro.Screens.MessageBoxEventArgs.Yes && Guide.IsTrialMode)
+                {
+                    auxilliaryScreen = new EndOfTrialScreen();
+                    auxilliaryScreen.ScreenDied += AuxilliaryScreen_ScreenDied;
+                    auxilliaryScreen.Initialize(this);
+                }
+                else if (e.Result == PeltaTro.Screens.MessageBoxEventArgs.Yes) // Yes
                 {
                     Exit();
                 }
@@ -899,12 +918,14 @@ namespace PeltaTro
             }
             else
             {
+                // The failed game is disposed only after the error game: MonoGame deletes a
+                // disposed game's GL context on the next game's first frame, after SDL has shut
+                // down, which crashes.
+                T failed = null;
                 try
                 {
-                    using (var game = new T())
-                    {
-                        game.Run();
-                    }
+                    failed = new T();
+                    failed.Run();
                 }
                 catch (Exception e)
                 {
@@ -912,6 +933,11 @@ namespace PeltaTro
                     {
                         game.Run();
                     }
+                }
+                finally
+                {
+                    if (failed != null)
+                        failed.Dispose();
                 }
             }
         }
@@ -937,6 +963,7 @@ namespace PeltaTro
                 SetPresenceInfo(GamerPresenceMode.WonTheGame, null);
 
                 GameSettings.HasBeaten = true;
+                SettingsStorage.SaveSettings(GameSettings, SettingsFile);
             }
             if (e.ExitBox.DestinationLevel == "Zone0Level0")
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using KeyboardPad;
@@ -26,9 +27,15 @@ namespace PeltaTro.Tests
         readonly MethodInfo pumpEvents;
 
         public KeyboardPadGame Game { get; }
+        public string DataHome { get; }
 
-        public GameDriver(bool skipSplash = true)
+        /// <summary>
+        /// Each game keeps its settings in its own folder (dataHome, or a new one).
+        /// </summary>
+        public GameDriver(bool skipSplash = true, string dataHome = null)
         {
+            DataHome = dataHome ?? Directory.CreateTempSubdirectory("peltatro").FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             Game = new KeyboardPadGame();
             platform = Get(Game, "Platform");
             pumpEvents = platform.GetType().GetMethod("SdlRunLoop", Any);
@@ -105,7 +112,7 @@ namespace PeltaTro.Tests
             throw new MissingMemberException(name);
         }
 
-        static void Xdotool(string args)
+        public static void Xdotool(string args)
         {
             using var process = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false });
             process.WaitForExit();

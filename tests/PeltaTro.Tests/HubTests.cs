@@ -96,7 +96,7 @@ namespace PeltaTro.Tests
         }
 
         [Fact]
-        public void QuitAsksFirstThenLeaves()
+        public void QuitAsksFirstThenLeavesAfterTheEndOfTrialPrompt()
         {
             using var d = new GameDriver();
             d.Teleport(3040, 1056);
@@ -110,6 +110,11 @@ namespace PeltaTro.Tests
             d.Press("x");
             d.Frames(30);
             d.Press("z");
+            d.Frames(40);
+            Assert.IsType<EndOfTrialScreen>(Get(d.Game, "auxilliaryScreen"));
+            Assert.False(d.IsExiting);
+            d.Frames(30);
+            d.Press("c");
             d.Frames(40);
             Assert.True(d.IsExiting);
         }
