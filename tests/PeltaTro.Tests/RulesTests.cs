@@ -72,5 +72,30 @@ namespace PeltaTro.Tests
             c.Update(TimeSpan.FromSeconds(2));
             Assert.Equal(1, timeouts);
         }
+    
+
+        [Fact]
+        public void AnimationPlayerPosesChildBonesAndLoops()
+        {
+            // Root, Spine 5 up, Head 3 up; the clip lifts the spine to 6 at one second.
+            var data = new OpacsData.SkinningData();
+            data.SkeletonHierarchy.AddRange(new[] { -1, 0, 1 });
+            foreach (var y in new[] { 0f, 5f, 3f })
+                data.BindPose.Add(Matrix.CreateTranslation(0, y, 0));
+            foreach (var y in new[] { 0f, 5f, 8f })
+                data.InverseBindPose.Add(Matrix.CreateTranslation(0, -y, 0));
+            var clip = new OpacsData.AnimationClip { Duration = TimeSpan.FromSeconds(2) };
+            clip.Keyframes.Add(new OpacsData.Keyframe { Bone = 1, Time = TimeSpan.Zero, Transform = Matrix.CreateTranslation(0, 5, 0) });
+            clip.Keyframes.Add(new OpacsData.Keyframe { Bone = 1, Time = TimeSpan.FromSeconds(1), Transform = Matrix.CreateTranslation(0, 6, 0) });
+            var player = new OpacsData.AnimationPlayer(data);
+            player.StartClip(clip);
+
+            player.Update(TimeSpan.FromSeconds(0.5), true, Matrix.Identity);
+            Assert.Equal(Matrix.Identity, player.GetSkinTransforms()[2]);
+            player.Update(TimeSpan.FromSeconds(0.6), true, Matrix.CreateTranslation(10, 0, 0));
+            Assert.Equal(new Vector3(10, 1, 0), player.GetSkinTransforms()[2].Translation);
+            player.Update(TimeSpan.FromSeconds(1), true, Matrix.Identity);
+            Assert.Equal(Matrix.Identity, player.GetSkinTransforms()[2]);
+        }
     }
 }
