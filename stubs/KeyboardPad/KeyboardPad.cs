@@ -74,11 +74,19 @@ namespace KeyboardPad
             short[] axes =
             {
                 0, 0, Axis(keys, Keys.J, Keys.L), Axis(keys, Keys.I, Keys.K),
-                (short)(keys.IsKeyDown(Keys.A) ? short.MaxValue : 0), (short)(keys.IsKeyDown(Keys.S) ? short.MaxValue : 0)
+                Trigger(keys, Keys.A), Trigger(keys, Keys.S)
             };
             for (int i = 0; i < AxisCount; i++)
                 SDL_JoystickSetVirtualAxis(joystick, i, axes[i]);
             SDL_JoystickUpdate();
+        }
+
+        /// <summary>
+        /// SDL reads a trigger's whole axis range as released to fully pressed.
+        /// </summary>
+        static short Trigger(KeyboardState keys, Keys key)
+        {
+            return keys.IsKeyDown(key) ? short.MaxValue : short.MinValue;
         }
 
         static short Axis(KeyboardState keys, Keys negative, Keys positive)

@@ -97,6 +97,36 @@ namespace PeltaTro.Tests
             Frames(10);
         }
 
+        public PeltaTro.Components.PlayerComponent Player
+        {
+            get { return (PeltaTro.Components.PlayerComponent)Get(Game, "player"); }
+        }
+
+        public PeltaTro.Components.LevelComponent Level
+        {
+            get { return (PeltaTro.Components.LevelComponent)Get(Game, "level"); }
+        }
+
+        /// <summary>
+        /// Walks the chain of levels through their exit boxes: stands in the exit to each next
+        /// level and presses X.
+        /// </summary>
+        public void Travel(params string[] levels)
+        {
+            foreach (string next in levels)
+            {
+                // The hub's way on is its Start Game door.
+                var box = Level.ExitBoxes.Find(b => b.DestinationLevel == next);
+                if (box == null)
+                    Teleport(1696, 352);
+                else
+                    Teleport(box.Bounds.Center.X, box.Bounds.Y + 96);
+                Press("x");
+                Frames(80);
+                Assert.Equal(next, Level.Level.Name);
+            }
+        }
+
         public static object Get(object target, string name)
         {
             var type = target as Type ?? target.GetType();
