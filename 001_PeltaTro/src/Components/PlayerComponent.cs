@@ -571,7 +571,7 @@ namespace PeltaTro.Components
             // Look for landing:
             if (previousState == PlayerEntity.MotionState.Falling)
             {
-                // A landing is a change from JumpCrest to Standing or Walking.
+                // A landing is a change from Falling to Idling or Running.
                 if (playerEntity.State == PlayerEntity.MotionState.Idling)
                 {
                     landSound.Play(Game.GameSettings.SoundEffectVolume, 0, 0);
@@ -589,7 +589,7 @@ namespace PeltaTro.Components
             if (previousState == PlayerEntity.MotionState.Gripping ||
                 previousState == PlayerEntity.MotionState.Climbing)
             {
-                // A change from wall sliding to Walking or JumpingAirborne counts as a wall jump
+                // A change from wall sliding to Running or Gliding counts as a wall jump
                 // and plays at half volume.
                 if (playerEntity.State == PlayerEntity.MotionState.Running ||
                     playerEntity.State == PlayerEntity.MotionState.Gliding)
