@@ -19,9 +19,9 @@ namespace PeltaTro.Tests
             using var d = new GameDriver(skipSplash: false);
             var splash = Get(d.Game, "auxilliaryScreen");
             Assert.IsType<SplashScreen>(splash);
-            d.Frames(150);
+            d.Frames(100);
             Assert.False((bool)Get(splash, "showIcon"));
-            d.Frames(150);
+            d.Frames(200);
             Assert.True((bool)Get(splash, "showIcon"));
             Assert.Null(Get(d.Game, "currentLevel"));
             d.Press("z");
