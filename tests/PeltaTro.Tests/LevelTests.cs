@@ -21,7 +21,7 @@ namespace PeltaTro.Tests
             using var d = new GameDriver();
             d.Travel("Zone1Corridor");
             var p = d.Game.World.Player;
-            d.Teleport(1300, 736);
+            d.Teleport(1000, 736);
             float x0 = p.Position.X, camera0 = d.Game.CameraOffset.X, y0 = p.Position.Y;
             d.Down("Right");
             d.Frames(30);
