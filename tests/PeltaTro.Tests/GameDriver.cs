@@ -23,6 +23,7 @@ namespace PeltaTro.Tests
         [DllImport("libSDL2-2.0.so.0")] static extern void SDL_ShowWindow(IntPtr window);
 
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        static readonly FieldInfo Accumulated = typeof(Microsoft.Xna.Framework.Game).GetField("_accumulatedElapsedTime", Any);
         readonly object platform;
         readonly MethodInfo pumpEvents;
 
@@ -63,6 +64,8 @@ namespace PeltaTro.Tests
             for (int i = 0; i < count && !IsExiting; i++)
             {
                 pumpEvents.Invoke(platform, null);
+                // One update a frame, however long the last frame took to draw.
+                Accumulated.SetValue(Game, TimeSpan.Zero);
                 Game.RunOneFrame();
             }
         }
