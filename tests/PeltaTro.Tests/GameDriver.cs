@@ -24,8 +24,6 @@ namespace PeltaTro.Tests
 
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         static readonly FieldInfo Accumulated = typeof(Microsoft.Xna.Framework.Game).GetField("_accumulatedElapsedTime", Any);
-        readonly object platform;
-        readonly MethodInfo pumpEvents;
 
         public KeyboardPadGame Game { get; }
         public string DataHome { get; }
@@ -38,8 +36,6 @@ namespace PeltaTro.Tests
             DataHome = dataHome ?? Directory.CreateTempSubdirectory("peltatro").FullName;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             Game = new KeyboardPadGame();
-            platform = Get(Game, "Platform");
-            pumpEvents = platform.GetType().GetMethod("SdlRunLoop", Any);
             Frames(1);
             SDL_ShowWindow(Game.Window.Handle);
             Frames(5);
@@ -56,18 +52,30 @@ namespace PeltaTro.Tests
 
         public bool IsExiting
         {
-            get { return (int)Get(platform, "_isExiting") > 0; }
+            get { return HasExited(Game); }
         }
 
         public void Frames(int count)
         {
             for (int i = 0; i < count && !IsExiting; i++)
-            {
-                pumpEvents.Invoke(platform, null);
-                // One update a frame, however long the last frame took to draw.
-                Accumulated.SetValue(Game, TimeSpan.Zero);
-                Game.RunOneFrame();
-            }
+                RunFrame(Game);
+        }
+
+        /// <summary>
+        /// One turn of a game's run loop: its SDL events, then one update and draw, however long
+        /// the last frame took to draw.
+        /// </summary>
+        public static void RunFrame(Microsoft.Xna.Framework.Game game)
+        {
+            object platform = Get(game, "Platform");
+            platform.GetType().GetMethod("SdlRunLoop", Any).Invoke(platform, null);
+            Accumulated.SetValue(game, TimeSpan.Zero);
+            game.RunOneFrame();
+        }
+
+        public static bool HasExited(Microsoft.Xna.Framework.Game game)
+        {
+            return (int)Get(Get(game, "Platform"), "_isExiting") > 0;
         }
 
         /// <summary>

@@ -241,17 +241,11 @@ namespace PeltaTro.Tests
             var far = new[] { new Vector2(640, 640), new Vector2(832, 640), new Vector2(640, 352), new Vector2(704, 512) };
             world.PlaceBreakableTiles(near.Concat(far).ToArray());
             world.DetonateStormpod(pos, 1);
-            var left = GetBreakTiles(world).Select(t => t.Position).ToList();
-            Assert.Equal(far, left);
+            var breakTiles = (List<TileEntity>)GameDriver.Get(world, "breakTiles");
+            Assert.Equal(far, breakTiles.Select(t => t.Position));
 
             world.DetonateStormpod(pos, 2);
-            Assert.Empty(GetBreakTiles(world));
-        }
-
-        static List<TileEntity> GetBreakTiles(World world)
-        {
-            return (List<TileEntity>)typeof(World).GetField("breakTiles",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(world);
+            Assert.Empty(breakTiles);
         }
     }
 }

@@ -51,8 +51,6 @@ namespace PeltaTro.Tests
         public void ErrorScreenOffersExitAndDetails(int buttonX, bool exits)
         {
             using var game = new ExceptionGame(new InvalidOperationException("content missing"));
-            var platform = Get(game, "Platform");
-            var pump = platform.GetType().GetMethod("SdlRunLoop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             bool answered = false;
             var click = Task.Run(() =>
             {
@@ -63,16 +61,12 @@ namespace PeltaTro.Tests
                         GameDriver.Xdotool($"mousemove {buttonX} 279 click 1");
                 }
             });
-            pump.Invoke(platform, null);
-            game.RunOneFrame();
+            GameDriver.RunFrame(game);
             answered = true;
             click.Wait();
             for (int i = 0; i < 3; i++)
-            {
-                pump.Invoke(platform, null);
-                game.RunOneFrame();
-            }
-            Assert.Equal(exits, (int)Get(platform, "_isExiting") > 0);
+                GameDriver.RunFrame(game);
+            Assert.Equal(exits, GameDriver.HasExited(game));
             Assert.Equal(!exits, (bool)Get(game, "displayException"));
         }
     }
