@@ -177,6 +177,23 @@ namespace PeltaTro.Tests
         }
 
         [Fact]
+        public void StatueIconAndItsFadeStayInTheirLevel()
+        {
+            using var d = new GameDriver();
+            d.Travel("Zone1Corridor");
+            d.Teleport(640, 736);
+            // Glide's icon is still fading when Zone2Level3 loads; StormPod is taken after it ends.
+            d.Travel("Zone2Level3");
+            d.Teleport(2826, 2144);
+            d.Frames(60);
+            d.Teleport(2176, 2144);
+            d.Frames(80);
+            Assert.True((d.Player.Abilities & Ability.StormPod) != 0);
+            d.Travel("Zone3Level6", "Zone2Level3");
+            Assert.Null(Get(d.Level, "abilityRectangle"));
+        }
+
+        [Fact]
         public void StormpodBreaksTheWallAfterItFadesAndWaits()
         {
             using var d = new GameDriver();

@@ -341,6 +341,8 @@ namespace PeltaTro.Components {
             coreRectangle = null;
             corePosition = null;
             statuePosition = null;
+            abilityRectangle = null;
+            abilityFade = null;
             bigMushroom = null;
             statueAbility = Ability.None;
             backgroundTiles = new List<Tile>();
@@ -955,9 +957,8 @@ namespace PeltaTro.Components {
                     }
 
                     Rectangle ability = new Rectangle(x, y, 45, 45);
-                    // abilityRectangle.Value needs a rectangle to have been set when abilityFade
-                    // exists. If the ability was already owned at load, CheckIfAbilityAcquired
-                    // left it null.
+                    // abilityFade exists only once this level's statue is taken, which needs the
+                    // ability unowned at load, so CheckIfAbilityAcquired has set abilityRectangle.
                     Game.SpriteBatch.Draw(abilities, ability, abilityRectangle.Value,
                         new Color(Color.White, abilityFade.Alpha));
                     abilityFade.Update(gameTime);
