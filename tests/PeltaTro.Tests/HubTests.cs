@@ -53,7 +53,7 @@ namespace PeltaTro.Tests
         }
 
         [Fact]
-        public void OptionsKeepWithAAndDropWithB()
+        public void OptionsKeepWithAAndDropWithBThenLedgesLeadBackUpToStartGame()
         {
             using var d = new GameDriver();
             d.Teleport(1888, 1056);
@@ -78,6 +78,35 @@ namespace PeltaTro.Tests
             d.Frames(40);
             Assert.Null(Get(d.Game, "auxilliaryScreen"));
             Assert.Equal(0.8f, d.Game.GameSettings.MusicVolume, 3);
+
+            // Walk right past the lowest ledge, then jump left from ledge to ledge up to the
+            // upper platform and walk on to Start Game.
+            var p = d.Game.World.Player;
+            d.Down("Right");
+            for (int i = 0; i < 300 && p.Position.X < 2976; i++)
+                d.Frames(1);
+            d.Up("Right");
+            d.Frames(20);
+            foreach (float x in new[] { 2816f, 2560f, 2304f, 2048f })
+            {
+                float y = p.Position.Y;
+                d.Press("z");
+                d.Down("Left");
+                for (int i = 0; i < 100 && p.Position.X > x; i++)
+                    d.Frames(1);
+                d.Up("Left");
+                d.Frames(40);
+                Assert.True(p.Position.Y < y - 100);
+            }
+            var doors = (DoorsComponent)Get(d.Game, "doors");
+            d.Down("Left");
+            for (int i = 0; i < 200 && doors.IntersectedDoor == null; i++)
+                d.Frames(1);
+            d.Up("Left");
+            Assert.Equal(DoorType.StartGameDoor, doors.IntersectedDoor.Type);
+            d.Press("x");
+            d.Frames(90);
+            Assert.Equal("Zone1Corridor", Get(d.Game, "currentLevel"));
         }
 
         [Fact]
