@@ -32,20 +32,29 @@ namespace PeltaTro.Tests
             Assert.Equal(1f, d.Game.Alpha);
         }
 
+        /// <summary>
+        /// Walks with an arrow key until a door shows, which must be Start Game, and enters it.
+        /// </summary>
+        static void WalkIntoStartGame(GameDriver d, string key)
+        {
+            var doors = (DoorsComponent)Get(d.Game, "doors");
+            d.Down(key);
+            for (int i = 0; i < 200 && doors.IntersectedDoor == null; i++)
+                d.Frames(1);
+            d.Up(key);
+            Assert.Equal(DoorType.StartGameDoor, doors.IntersectedDoor.Type);
+            d.Press("x");
+            d.Frames(90);
+            Assert.Equal("Zone1Corridor", Get(d.Game, "currentLevel"));
+        }
+
         [Fact]
         public void WalkingToStartGameShowsItsDoorAndXLoadsZone1Corridor()
         {
             using var d = new GameDriver();
             var doors = (DoorsComponent)Get(d.Game, "doors");
             Assert.Null(doors.IntersectedDoor);
-            d.Down("Right");
-            for (int i = 0; i < 200 && doors.IntersectedDoor == null; i++)
-                d.Frames(1);
-            d.Up("Right");
-            Assert.Equal(DoorType.StartGameDoor, doors.IntersectedDoor.Type);
-            d.Press("x");
-            d.Frames(90);
-            Assert.Equal("Zone1Corridor", Get(d.Game, "currentLevel"));
+            WalkIntoStartGame(d, "Right");
             var level = (LevelComponent)Get(d.Game, "level");
             Assert.Equal("Zone1Corridor", level.Level.Name);
             Assert.Equal(level.SpawnPoints[0].Location.X + 32, d.Game.World.Player.Position.X);
@@ -98,15 +107,7 @@ namespace PeltaTro.Tests
                 d.Frames(40);
                 Assert.True(p.Position.Y < y - 100);
             }
-            var doors = (DoorsComponent)Get(d.Game, "doors");
-            d.Down("Left");
-            for (int i = 0; i < 200 && doors.IntersectedDoor == null; i++)
-                d.Frames(1);
-            d.Up("Left");
-            Assert.Equal(DoorType.StartGameDoor, doors.IntersectedDoor.Type);
-            d.Press("x");
-            d.Frames(90);
-            Assert.Equal("Zone1Corridor", Get(d.Game, "currentLevel"));
+            WalkIntoStartGame(d, "Left");
         }
 
         [Fact]
