@@ -204,10 +204,10 @@ namespace PeltaTro.Tests
             d.Press("v", 1);
             Assert.True(((Countdown)Get(d.Game, "rumbleTimer")).IsRunning);
             Assert.Empty(d.Level.BreakTilePositions);
-            Assert.Equal(0, breakTiles.Count);
+            Assert.Empty(breakTiles);
             Assert.Equal(2, ((System.Collections.IList)Get(d.Level, "fadingTiles")).Count);
             d.Frames(20);
-            Assert.Equal(0, ((System.Collections.IList)Get(d.Level, "fadingTiles")).Count);
+            Assert.Empty((System.Collections.IList)Get(d.Level, "fadingTiles"));
             Assert.True((bool)Get(d.Player, "inhibitStormpod"));
             d.Frames(90);
             Assert.False((bool)Get(d.Player, "inhibitStormpod"));
