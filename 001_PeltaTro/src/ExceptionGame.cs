@@ -46,8 +46,6 @@ namespace PeltaTro
 
             exception = e;
 
-            Components.Add(new Microsoft.Xna.Framework.GamerServices.GamerServicesComponent(this));
-
             Content.RootDirectory = "Content";
         }
 

@@ -528,7 +528,8 @@ namespace PeltaTro
         {
             if (!inhibitDoorEntry)
             {
-                if (currentLevel == "Zone0Level0" && doors.IntersectedDoor != null)
+                if (currentLevel == "Zone0Level0" && doors.IntersectedDoor != null && auxilliaryScreen == null
+                    && quitGameMessageScreen == null && unworthyMessageScreen == null)
                 {
                     EnterDoor(doors.IntersectedDoor);
                 }
@@ -538,7 +539,7 @@ namespace PeltaTro
                 inhibitDoorEntry = false;
             }
 
-            if (!IsPaused)
+            if (!IsPaused && !LoreActive)
             {
                 if(level.CoreRectangle != null)
                 {
@@ -779,10 +780,10 @@ namespace PeltaTro
                     world.Update(gameTime);
                     CheckQuestLogic();
                     player.TimePlayed += gameTime.ElapsedGameTime;
-                    // Falling below the level's bottom counts as death. currentLevel becomes
-                    // RespawnLevel and the reload goes through Level_LevelLoaded with playerDead
-                    // set.
-                    if (player.PlayerEntity.Position.Y > level.TotalHeight)
+                    // Falling below the level's bottom counts as death, once until the reload.
+                    // currentLevel becomes RespawnLevel and the reload goes through
+                    // Level_LevelLoaded with playerDead set.
+                    if (player.PlayerEntity.Position.Y > level.TotalHeight && !playerDead)
                     {
                         playerDead = true;
                         playerDeath.Play(this.GameSettings.SoundEffectVolume, 0f, 0f);
@@ -875,7 +876,7 @@ namespace PeltaTro
                                                                new Color(Color.Green, (byte)95));
                         if (currentLevel == "Zone0Level0")
                         {
-                            spriteBatch.Draw(pressX, player.PlayerEntity.Position + cameraOffset 
+                            spriteBatch.Draw(pressX, player.PlayerEntity.Position + CameraOffset 
                                 + new Vector2(-30f, -150f), Color.White);
                         }
                     }

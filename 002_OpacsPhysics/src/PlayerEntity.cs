@@ -274,6 +274,8 @@ namespace OpacsPhysics
 					else if (velocity.Y > terminalVelocity) // umbrella
 						velocity.Y -= glideGravityEffect;
 				}
+				else // normal gravity, which a grip below still cancels
+					velocity.Y = Math.Min(velocity.Y + World.Gravity, World.TerminalVelocity);
 
 				// climbing
 				if (canWallStick && (gripLeft || gripRight))
@@ -453,9 +455,7 @@ namespace OpacsPhysics
 					if ((i & IntersectionFlags.Right) == IntersectionFlags.Right)
 					{
 						position.X = t.Position.X - TileEntity.TileSize.X / 2 - playerSize.X / 2;
-						// This condition never holds when moving right into a wall, so velocity.X
-						// is kept and the player is pushed back out again each frame.
-						if (velocity.X < 0) velocity.X = 0;
+						if (velocity.X > 0) velocity.X = 0;
 
 						boundingRectangle.Adjust(position, playerSize);
 						climbingRectangle.Adjust(position, wallProx);
@@ -466,7 +466,7 @@ namespace OpacsPhysics
 					if ((i & IntersectionFlags.Left) == IntersectionFlags.Left)
 					{
 						position.X = t.Position.X + TileEntity.TileSize.X / 2 + playerSize.X / 2;
-						if (velocity.X > 0) velocity.X = 0;
+						if (velocity.X < 0) velocity.X = 0;
 
 						boundingRectangle.Adjust(position, playerSize);
 						climbingRectangle.Adjust(position, wallProx);

@@ -136,6 +136,7 @@ namespace PeltaTro.Tests
             d.Press("c");
             d.Frames(40);
             Assert.Null(Get(d.Game, "quitGameMessageScreen"));
+            AssertUnbound<MessageBoxScreen>(d, "BPressed");
             Assert.False(d.IsExiting);
             d.Press("x");
             d.Frames(30);
@@ -174,11 +175,24 @@ namespace PeltaTro.Tests
             Assert.True(level.CoreLit);
             d.Press("x");
             Assert.True(d.Game.LoreActive);
-            Assert.Equal(level.Level.LoreData, ((LoreScreen)Get(d.Game, "loreScreen")).LoreText);
+            var lore = (LoreScreen)Get(d.Game, "loreScreen");
+            Assert.Equal(level.Level.LoreData, lore.LoreText);
             d.Frames(40);
+            d.Press("x");
+            Assert.Same(lore, Get(d.Game, "loreScreen"));
             d.Press("z");
             d.Frames(40);
             Assert.False(d.Game.LoreActive);
+            AssertUnbound<LoreScreen>(d, "APressed");
+        }
+
+        /// <summary>
+        /// A screen that has closed no longer handles the input service's presses.
+        /// </summary>
+        static void AssertUnbound<T>(GameDriver d, string inputEvent)
+        {
+            var handlers = (Delegate)Get(Get(d.Game, "input"), inputEvent);
+            Assert.DoesNotContain(handlers?.GetInvocationList() ?? Array.Empty<Delegate>(), h => h.Target is T);
         }
     }
 }

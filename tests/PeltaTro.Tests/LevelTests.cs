@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
 using OpacsData;
 using PeltaTro.Components;
 using PeltaTro.Screens;
@@ -94,10 +97,17 @@ namespace PeltaTro.Tests
         {
             using var d = new GameDriver();
             d.Travel("Zone1Corridor");
+            // A minute of silence as the death sound: each fall's sound is still playing at the end.
+            var death = new SoundEffect(new byte[8000 * 2 * 60], 8000, AudioChannels.Mono);
+            typeof(OpacsGame).GetField("playerDeath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(d.Game, death);
+            var pool = typeof(SoundEffect).Assembly.GetType("Microsoft.Xna.Framework.Audio.SoundEffectInstancePool");
+            int falls = 0;
             foreach (var (deaths, low, high) in new[] { (0, 0, 2), (9, 3, 5), (19, 6, 9) })
             {
                 d.Player.Deaths = deaths;
                 FallIntoThePit(d);
+                var playing = (System.Collections.IEnumerable)Get(pool, "_playingInstances");
+                Assert.Equal(++falls, playing.Cast<object>().Count(i => Get(i, "_effect") == death));
                 Assert.Equal("Zone1Corridor", d.Level.Level.Name);
                 Assert.Equal(deaths + 1, d.Player.Deaths);
                 Assert.Equal(d.Level.CoreRectangle.Value.X + 32, d.Game.World.Player.Position.X);

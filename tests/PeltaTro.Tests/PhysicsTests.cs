@@ -55,11 +55,17 @@ namespace PeltaTro.Tests
         [Fact]
         public void WallStopsWalking()
         {
-            var world = FloorWorld(new Vector2(512, 576), new Vector2(512, 512));
+            var world = FloorWorld(new Vector2(512, 576), new Vector2(512, 512), new Vector2(64, 576), new Vector2(64, 512));
             var p = world.Player;
             p.MoveRight = true;
             Run(world, 60);
             Assert.Equal(512 - 32 - 30, p.Position.X);
+            Assert.Equal(0f, p.Velocity.X);
+            p.MoveRight = false;
+            p.MoveLeft = true;
+            Run(world, 90);
+            Assert.Equal(64 + 32 + 30, p.Position.X);
+            Assert.Equal(0f, p.Velocity.X);
         }
 
         [Fact]
@@ -140,8 +146,17 @@ namespace PeltaTro.Tests
         public void GravitySpecialNeedsAnAbility()
         {
             var world = FloorWorld();
-            world.Player.GravitySpecial = true;
-            Assert.False(world.Player.GravitySpecial);
+            var p = world.Player;
+            float floorY = p.Position.Y;
+            p.GravitySpecial = true;
+            Assert.False(p.GravitySpecial);
+
+            // Wall stick alone holds only at a wall: away from one the jump still falls back.
+            p.CanWallStick = true;
+            p.Jump();
+            p.GravitySpecial = true;
+            Run(world, 100);
+            Assert.Equal(floorY, p.Position.Y);
         }
 
         [Fact]

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Storage;
+using PeltaTro.Storage;
 using PeltaTro.Screens;
 using Xunit;
 
@@ -68,6 +71,22 @@ namespace PeltaTro.Tests
                 GameDriver.RunFrame(game);
             Assert.Equal(exits, GameDriver.HasExited(game));
             Assert.Equal(!exits, (bool)Get(game, "displayException"));
+            Assert.Single(game.Components, c => c is GamerServicesComponent);
+        }
+
+        [Fact]
+        public void StorageWithoutADeviceWaitsForNothingAndKeepsTheDefaults()
+        {
+            var guideVisible = typeof(Guide).GetProperty("IsVisible");
+            guideVisible.SetValue(null, true);
+            SettingsStorage.Initialize();
+            guideVisible.SetValue(null, false);
+            Assert.False(SettingsStorage.IsGettingDevice);
+
+            // A cancelled selector hands back no device.
+            SettingsStorage.SelectorCallback(Task.FromResult<StorageDevice>(null));
+            Assert.Equal(1f, SettingsStorage.LoadSettings("Settings.xml").MusicVolume);
+            SettingsStorage.Initialize();
         }
     }
 }

@@ -227,6 +227,11 @@ namespace PeltaTro.Screens
             // is ignored.
             if( e.Mode == TransitionManager.TransitionMode.Exit )
             {
+                input.BPressed -= new EventHandler( Input_BPressed );
+                input.PushDown -= new EventHandler( Input_PushDown );
+                input.PushUp -= new EventHandler( Input_PushUp );
+                input.PushRight -= new EventHandler( Input_PushRight );
+                input.PushLeft -= new EventHandler( Input_PushLeft );
                 Exit( );
             }
         }

@@ -243,11 +243,15 @@ namespace PeltaTro.Screens
         private void Transition_TransitionComplete(object sender, TransitionEventArgs e)
         {
             if (e.Mode == TransitionManager.TransitionMode.Exit)
+            {
+                input.BPressed -= new EventHandler(Input_BPressed);
+                input.APressed -= new EventHandler(Input_APressed);
                 Exit();
+            }
         }
 
         /// <summary>
-        /// A and B both just dismiss; handlers stay attached, so later presses call Exit again.
+        /// A and B both just dismiss; the handlers are removed once the screen has faded out.
         /// </summary>
         private void Input_BPressed(object sender, EventArgs e)
         {

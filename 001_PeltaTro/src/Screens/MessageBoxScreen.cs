@@ -377,6 +377,8 @@ namespace PeltaTro.Screens
             {
                 if (MessageBoxAnswered != null)
                     MessageBoxAnswered(this, new MessageBoxEventArgs(result));
+                input.APressed -= new EventHandler(Input_APressed);
+                input.BPressed -= new EventHandler(Input_BPressed);
                 Exit();
             }
         }

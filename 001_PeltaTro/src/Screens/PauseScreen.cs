@@ -304,9 +304,7 @@ namespace PeltaTro.Screens
             nameOrigin -= new Vector2( -2.0f, -2.0f );
             game.SpriteBatch.DrawString( titleFont, itemName, itemNamePosition, titleWhite, 0.0f, nameOrigin, 0.65f, SpriteEffects.None, 0 );
 
-            // The description is drawn in plain black, without the transition alpha, so it does
-            // not fade with the rest of the screen.
-            game.SpriteBatch.DrawString( font, itemDescription, itemDescriptionPosition, Color.Black, 0, descriptionOrigin, 0.7f, SpriteEffects.None, 0 );
+            game.SpriteBatch.DrawString( font, itemDescription, itemDescriptionPosition, new Color( Color.Black, transition.Position ), 0, descriptionOrigin, 0.7f, SpriteEffects.None, 0 );
 
             game.SpriteBatch.DrawString( font, string.Format( "x {0}", player.RootCount ), rootPosition, new Color( Color.Black, transition.Position ) );
         }

@@ -46,13 +46,15 @@ namespace PeltaTro.Storage
             isGettingDevice = false;
             device = Guide.EndShowStorageDeviceSelector(result);
 
+            // A cancelled selection or a disconnected device leaves no device, so the default
+            // settings are used.
             if (device == null)
             {
-                throw new InvalidOperationException("Storage Device Not selected");
+                return;
             }
             if (!device.IsConnected)
             {
-                throw new InvalidOperationException("Storage Device not connected");
+                device = null;
             }
         }
 
@@ -61,11 +63,11 @@ namespace PeltaTro.Storage
         /// </summary>
         public static void Initialize()
         {
-            isGettingDevice = true;
-
-            // The selector is only started when no Guide screen is already showing.
+            // The selector is only started when no Guide screen is already showing, and only then
+            // is a device awaited.
             if (!Guide.IsVisible)
             {
+                isGettingDevice = true;
                 result = Guide.BeginShowStorageDeviceSelector(SelectorCallback, asyncObject);
             }
         }
