@@ -95,36 +95,36 @@ namespace OpacsPhysics
 				var toRemove = new List<TileEntity>();
 
 				// The box starts centred on the position. Only the X and Y moves below place it.
-				var destDest = new Rectangle((int)position.X - 30, (int)position.Y - 52, 60, 104); // hitbox rect
+				var hitbox = new Rectangle((int)position.X - 30, (int)position.Y - 52, 60, 104);
 
-				destDest.X += offsetX;
+				hitbox.X += offsetX;
 				foreach (var tile in breakTiles)
 				{
-					if (destDest.Contains((int)tile.Position.X, (int)tile.Position.Y))
+					if (hitbox.Contains((int)tile.Position.X, (int)tile.Position.Y))
 						toRemove.Add(tile);
 				}
 
 				// One shift moves it from +62 to -62, so twice the offset is needed.
-				destDest.X -= (offsetX * 2);
+				hitbox.X -= (offsetX * 2);
 				foreach (var tile in breakTiles)
 				{
-					if (destDest.Contains((int)tile.Position.X, (int)tile.Position.Y))
+					if (hitbox.Contains((int)tile.Position.X, (int)tile.Position.Y))
 						toRemove.Add(tile);
 				}
 
-				destDest.X += offsetX;
-				destDest.Y -= offsetY;
+				hitbox.X += offsetX;
+				hitbox.Y -= offsetY;
 				foreach (var tile in breakTiles)
 				{
-					if (destDest.Contains((int)tile.Position.X, (int)tile.Position.Y))
+					if (hitbox.Contains((int)tile.Position.X, (int)tile.Position.Y))
 						toRemove.Add(tile);
 				}
 
 				// Moves it from 136 above to 136 below, with no use of the centre.
-				destDest.Y += (offsetY * 2);
+				hitbox.Y += (offsetY * 2);
 				foreach (var tile in breakTiles)
 				{
-					if (destDest.Contains((int)tile.Position.X, (int)tile.Position.Y))
+					if (hitbox.Contains((int)tile.Position.X, (int)tile.Position.Y))
 						toRemove.Add(tile);
 				}
 

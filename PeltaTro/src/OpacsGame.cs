@@ -434,12 +434,12 @@ namespace PeltaTro
         /// </summary>
         private void ApplyRumble()
         {
-            int curXVar = random.Next(4, 8);
-            int curYVar = random.Next(4, 8);
-            int curWhich = random.Next(2);
-            int curWhichTwo = random.Next(2);
-            cameraOffset.X += (curWhich == 1 ? curXVar : -curXVar);
-            cameraOffset.Y += (curWhichTwo == 1 ? curYVar : -curYVar);
+            int shakeX = random.Next(4, 8);
+            int shakeY = random.Next(4, 8);
+            int signX = random.Next(2);
+            int signY = random.Next(2);
+            cameraOffset.X += (signX == 1 ? shakeX : -shakeX);
+            cameraOffset.Y += (signY == 1 ? shakeY : -shakeY);
         }
 
         public void EndGame()
@@ -469,11 +469,11 @@ namespace PeltaTro
             var playerIndex = input.ActivePlayerIndex;
             if (playerIndex.HasValue)
             {
-                SignedInGamer gamerTag = Gamer.SignedInGamers[playerIndex.Value];
-                if (gamerTag != null)
+                SignedInGamer gamer = Gamer.SignedInGamers[playerIndex.Value];
+                if (gamer != null)
                 {
-                    gamerTag.Presence.PresenceMode = mode;
-                    if (value.HasValue) gamerTag.Presence.PresenceValue = value.Value;
+                    gamer.Presence.PresenceMode = mode;
+                    if (value.HasValue) gamer.Presence.PresenceValue = value.Value;
                 }
             }
         }
@@ -675,12 +675,12 @@ namespace PeltaTro
                 var playerIndex = input.ActivePlayerIndex;
                 if (playerIndex.HasValue)
                 {
-                    SignedInGamer gamerTag = Gamer.SignedInGamers[playerIndex.Value];
-                    if (gamerTag != null)
+                    SignedInGamer gamer = Gamer.SignedInGamers[playerIndex.Value];
+                    if (gamer != null)
                     {
-                        prevMode = gamerTag.Presence.PresenceMode;
-                        prevVal = gamerTag.Presence.PresenceValue;
-                        gamerTag.Presence.PresenceMode = GamerPresenceMode.Paused;
+                        prevMode = gamer.Presence.PresenceMode;
+                        prevVal = gamer.Presence.PresenceValue;
+                        gamer.Presence.PresenceMode = GamerPresenceMode.Paused;
                     }
                 }
             }

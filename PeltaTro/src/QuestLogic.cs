@@ -44,7 +44,7 @@ namespace PeltaTro
         public static void ProcessYaltaLevel(IPlayerService player)
         {
             // Calculate the axis aligned bounding rectangle of the spell room
-            BoundingRectangle bigMushroomBB =
+            BoundingRectangle spellRoomBB =
                 BoundingRectangle.Calculate(
                     new Vector2(384.0f, 1920.0f),
                 new Vector2(512.0f, 256.0f));
@@ -52,7 +52,7 @@ namespace PeltaTro
             // Same one-time pattern as the mushroom room: intersect the area, award once, then
             // latch the flag.
             if (player.PlayerEntity.BoundingRectangle.Intersects(
-                bigMushroomBB) &&
+                spellRoomBB) &&
                 !HasSpelledYalta) // did player already complete quest
             {
                 player.CompletedQuest();

@@ -65,11 +65,11 @@ namespace PeltaTro.Components
 
             // When several doors overlap the rectangle, later matches overwrite earlier ones
             // unless the loop breaks.
-            foreach (Door icollige in titleScreenDoors)
+            foreach (Door door in titleScreenDoors)
             {
-                if (icollige.Bounds.Intersects(rectangle))
+                if (door.Bounds.Intersects(rectangle))
                 {
-                    intersectedDoor = icollige;
+                    intersectedDoor = door;
 
                     // In trial mode the scan stops at any door except the load-game door;
                     // otherwise it stops at any door except the purchase door, so a later

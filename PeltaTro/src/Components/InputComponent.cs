@@ -119,7 +119,7 @@ namespace PeltaTro.Components
         private void CheckForGamepadInput()
         {
             PlayerIndex testPlayer = PlayerIndex.One;
-            if (PeekAnyInput(testPlayer))
+            if (PeekAButton(testPlayer))
             {
                 activePlayerIndex = testPlayer;
                 if (PlayerIndexSelected != null)
@@ -128,7 +128,7 @@ namespace PeltaTro.Components
             }
 
             testPlayer = PlayerIndex.Two;
-            if (PeekAnyInput(testPlayer))
+            if (PeekAButton(testPlayer))
             {
                 activePlayerIndex = testPlayer;
                 if (PlayerIndexSelected != null)
@@ -137,7 +137,7 @@ namespace PeltaTro.Components
             }
 
             testPlayer = PlayerIndex.Three;
-            if (PeekAnyInput(testPlayer))
+            if (PeekAButton(testPlayer))
             {
                 activePlayerIndex = testPlayer;
                 if (PlayerIndexSelected != null)
@@ -146,7 +146,7 @@ namespace PeltaTro.Components
             }
 
             testPlayer = PlayerIndex.Four;
-            if (PeekAnyInput(testPlayer))
+            if (PeekAButton(testPlayer))
             {
                 activePlayerIndex = testPlayer;
                 if (PlayerIndexSelected != null)
@@ -160,7 +160,7 @@ namespace PeltaTro.Components
         /// chosen yet. A held A also raises APressed here, so the press that picks the controller
         /// still reaches listeners.
         /// </summary>
-        private bool PeekAnyInput(PlayerIndex check)
+        private bool PeekAButton(PlayerIndex check)
         {
             if (GamePad.GetState(check).IsButtonDown(Buttons.A))
             {

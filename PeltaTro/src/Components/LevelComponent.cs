@@ -77,7 +77,7 @@ namespace PeltaTro.Components {
         private SpriteFont rootFont;
         private Texture2D bigMushroomTexture;
         private Texture2D hornTexture;
-        private Texture2D scg;
+        private Texture2D logo;
         private SpriteAnimationPlayer topinePlayer;
         private SoundEffect coreBumpSound;
 
@@ -235,7 +235,7 @@ namespace PeltaTro.Components {
             if (player != null) {
                 player.RootCollected += Player_RootCollected;
                 player.AbilityCollected += Player_AbilityCollected;
-                player.StormpodDetonated += Player_DroppedStormpod;
+                player.StormpodDetonated += Player_StormpodDetonated;
                 player.GeyserJumped += Player_GeyserJumped;
             }
 
@@ -677,7 +677,7 @@ namespace PeltaTro.Components {
             bigMushroomTexture = Game.Content.Load<Texture2D>("Textures/BigMushroom");
             hornTexture = Game.Content.Load<Texture2D>("Textures/Horn");
             font = Game.Content.Load<SpriteFont>("Fonts/CreditsFont");
-            scg = Game.Content.Load<Texture2D>("Textures/EltaTiaLogo");
+            logo = Game.Content.Load<Texture2D>("Textures/EltaTiaLogo");
             topinePlayer = Game.Content.Load<SpriteAnimationPlayer>("TopineAnimation");
             topinePlayer.Initialize();
         }
@@ -709,7 +709,7 @@ namespace PeltaTro.Components {
             DrawMultilineText(new Vector2(2306, 1950) + Game.CameraOffset, "Tell a friend\nabout the\nIndie Games Channel");
             DrawMultilineText(new Vector2(4032, 1056) + Game.CameraOffset, "You've unlocked\nthe Secret\nDoor!");
 
-            Game.SpriteBatch.Draw(scg, new Vector2(3144, 1526) + Game.CameraOffset, Color.White);
+            Game.SpriteBatch.Draw(logo, new Vector2(3144, 1526) + Game.CameraOffset, Color.White);
         }
         #endregion
 
@@ -1114,7 +1114,7 @@ namespace PeltaTro.Components {
             abilityFade.Completed += new EventHandler(AbilityFade_Completed);
         }
 
-        public void Player_DroppedStormpod(object sender, StormpodEventArgs e) {
+        public void Player_StormpodDetonated(object sender, StormpodEventArgs e) {
             // check for tiles in range
             float range = 115;
             // A level-1 stormpod breaks tiles within 115 px; any other level reaches 140 px.

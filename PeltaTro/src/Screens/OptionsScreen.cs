@@ -49,7 +49,7 @@ namespace PeltaTro.Screens
 
             input.APressed += new EventHandler(Input_APressed);
             input.BPressed += new EventHandler(Input_BPressed);
-            input.PushDown += new EventHandler(Input_DownPressed);
+            input.PushDown += new EventHandler(Input_PushDown);
             input.PushUp += new EventHandler(Input_PushUp);
             input.PushRight += new EventHandler(Input_PushRight);
             input.PushLeft += new EventHandler(Input_PushLeft);
@@ -152,7 +152,7 @@ namespace PeltaTro.Screens
         }
 
 
-        private void Input_DownPressed(object sender, EventArgs e)
+        private void Input_PushDown(object sender, EventArgs e)
         {
             currentSelection++;
             if (currentSelection > 1)
@@ -167,7 +167,7 @@ namespace PeltaTro.Screens
         {
             input.APressed -= new EventHandler(Input_APressed);
             input.BPressed -= new EventHandler(Input_BPressed);
-            input.PushDown -= new EventHandler(Input_DownPressed);
+            input.PushDown -= new EventHandler(Input_PushDown);
             input.PushUp -= new EventHandler(Input_PushUp);
             input.PushRight -= new EventHandler(Input_PushRight);
             input.PushLeft -= new EventHandler(Input_PushLeft);
@@ -181,7 +181,7 @@ namespace PeltaTro.Screens
         {
             input.APressed -= new EventHandler(Input_APressed);
             input.BPressed -= new EventHandler(Input_BPressed);
-            input.PushDown -= new EventHandler(Input_DownPressed);
+            input.PushDown -= new EventHandler(Input_PushDown);
             input.PushUp -= new EventHandler(Input_PushUp);
             input.PushRight -= new EventHandler(Input_PushRight);
             input.PushLeft -= new EventHandler(Input_PushLeft);
