@@ -873,7 +873,7 @@ namespace PeltaTro
                     {
                         spriteBatch.Draw(coreGlow, new Vector2(level.CoreRectangle.Value.X - 64 + CameraOffset.X,
                                                                level.CoreRectangle.Value.Y - 64 + CameraOffset.Y),
-                                                               new Color(Color.Green, (byte)95));
+                                                               new Color(Color.Green, 95));
                         if (currentLevel == "Zone0Level0")
                         {
                             spriteBatch.Draw(pressX, player.PlayerEntity.Position + CameraOffset 
@@ -1110,8 +1110,7 @@ namespace PeltaTro
             // single digit parse; the hub and the credits are excluded above.
             if (nameIsMap)
             {
-                string tempStr = String.Format("{0}", currentLevel[4]);
-                int curZone = Int32.Parse(tempStr);
+                int curZone = Int32.Parse(currentLevel[4].ToString());
                 if (curZone != 4)
                 {
                     SetPresenceInfo(GamerPresenceMode.Level, curZone);

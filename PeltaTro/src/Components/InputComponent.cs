@@ -104,7 +104,7 @@ namespace PeltaTro.Components
         /// Construct a new InputComponent.
         /// </summary>
         /// <param name="game">The owning Game instance.</param>
-        public InputComponent(Microsoft.Xna.Framework.Game game)
+        public InputComponent(Game game)
             : base(game)
         {
 

@@ -156,7 +156,7 @@ namespace PeltaTro.Screens
                 0, // rotation
                 Vector2.Zero, // origin
                 0.9f, // scale
-                Microsoft.Xna.Framework.Graphics.SpriteEffects.None,
+                SpriteEffects.None,
                 0);
         }
 

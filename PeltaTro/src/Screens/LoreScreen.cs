@@ -207,7 +207,7 @@ namespace PeltaTro.Screens
 
             // Lines are 30 pixels apart and centred as a block; with 4 lines the first sits 60
             // pixels above centre.
-            float yoffset = (float)((loreData.Length * 30) / 2);
+            float yoffset = loreData.Length * 30 / 2;
             Color colorLines = Color.Green;
 
             if (isDeathLore)

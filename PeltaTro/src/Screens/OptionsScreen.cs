@@ -113,13 +113,13 @@ namespace PeltaTro.Screens
                     if (MusicVolume < 0)
                         MusicVolume = 0f;
 
-                    MusicVolume = (float)Math.Round((double)MusicVolume, 1);
+                    MusicVolume = (float)Math.Round(MusicVolume, 1);
                     break;
                 case 1:
                     SoundEffectVolume -= 0.1f;
                     if (SoundEffectVolume < 0)
                         SoundEffectVolume = 0f;
-                    SoundEffectVolume = (float)Math.Round((double)SoundEffectVolume, 1);
+                    SoundEffectVolume = (float)Math.Round(SoundEffectVolume, 1);
                     break;
             }
         }

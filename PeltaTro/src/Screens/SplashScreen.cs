@@ -125,7 +125,7 @@ namespace PeltaTro.Screens
             Vector2 textSize = font.MeasureString(displayText);
             // Centers the text horizontally and puts its top 30 pixels below the logo's bottom
             // edge.
-            textPosition = new Vector2(center.X - (float)textSize.X / 2, logoRect.Bottom + 30);
+            textPosition = new Vector2(center.X - textSize.X / 2, logoRect.Bottom + 30);
 
             controls = content.Load<Texture2D>(@"Content/Textures/Controller");
         }
