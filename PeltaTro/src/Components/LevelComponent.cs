@@ -414,7 +414,7 @@ namespace PeltaTro.Components {
                     // position (x*64, y*64), so a 40x30 map gives a 2560x1920 level.
                     if (colors[x + y * map.Width] == new Color(178,   0, 255)) {
                         // geyser locations
-                        geyserPositions.Add(new Vector2(x * 64, y * 64));
+                        geyserPositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
@@ -422,105 +422,105 @@ namespace PeltaTro.Components {
                         // tile centres, so tiles are shifted up and left by half a tile. For pixel
                         // (3, 2) the tile is drawn at (160, 96) and the entity sits at (192, 128).
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile1;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color( 87,   0, 127)) {
                         // geyser locations
-                        geyserPositions.Add(new Vector2(x * 64, y * 64));
+                        geyserPositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile2;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color( 33,   0, 127)) {
                         // geyser locations
-                        geyserPositions.Add(new Vector2(x * 64, y * 64));
+                        geyserPositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile3;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color(127, 146, 255)) {
                         // topine locations
-                        topinePositions.Add(new Vector2(x * 64, y * 64));
+                        topinePositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile2;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color(255,   0,   0)) {
                         // mushroom locations
-                        mushroomPositions.Add(new Vector2(x * 64, y * 64));
+                        mushroomPositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile1;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color(127,   0,   0)) {
                         // mushroom locations
-                        mushroomPositions.Add(new Vector2(x * 64, y * 64));
+                        mushroomPositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile2;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color(127,   0,  55)) {
                         // mushroom locations
-                        mushroomPositions.Add(new Vector2(x * 64, y * 64));
+                        mushroomPositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                         // intended location for the tile
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile3;
                         backgroundTiles.Add(tile);
 
                     } else if (colors[x + y * map.Width] == new Color( 38, 127,   0)) {
                         // core location
-                        corePosition = new Vector2(x * 64, y * 64);
-                        coreRectangle = new Rectangle(x * 64, y * 64,
+                        corePosition = new Vector2(x * TileWidth, y * TileHeight);
+                        coreRectangle = new Rectangle(x * TileWidth, y * TileHeight,
                             TileWidth, TileHeight);
                         
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = BackgroundTile1;
                         backgroundTiles.Add(tile);
                     } else if (colors[x + y * map.Width] == new Color(255, 106,   0)) {
                         Tile tile = new Tile();
                         tile.Position = new Vector2(
-                            x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                            x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                         tile.Alpha = 255;
                         tile.TileType = RootHolder;
                         backgroundTiles.Add(tile);
                     } else if (colors[x + y * map.Width] == new Color(127, 106,   0)) {
                         // death lens locations
-                        breakTilePositions.Add(new Vector2(x * 64, y * 64));
+                        breakTilePositions.Add(new Vector2(x * TileWidth, y * TileHeight));
 
                     } else {
                         // Any pixel colour not matched above must be a key in tileTypeTable; an
@@ -538,11 +538,11 @@ namespace PeltaTro.Components {
                             // mark the collision locations
                             if (type == EdgeTile1 || type == EdgeTile2 ||
                                 type == StoneTile1 || type == StoneTile2) {
-                                edgeTilePositions.Add(new Vector2(x * 64, y * 64));
+                                edgeTilePositions.Add(new Vector2(x * TileWidth, y * TileHeight));
                             } else {
                                 Tile back = new Tile();
                                 back.Position = new Vector2(
-                                    x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                                    x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                                 back.TileType = BlackTile;
                                 back.Alpha = 255;
                                 foregroundTiles.Add(back);
@@ -551,7 +551,7 @@ namespace PeltaTro.Components {
                             // intended location for the tile
                             Tile tile = new Tile();
                             tile.Position = new Vector2(
-                                x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                                x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                             tile.TileType = type;
                             // The cast can't overflow because the mask value comes from a red
                             // channel (0–255).
@@ -565,7 +565,7 @@ namespace PeltaTro.Components {
                                 // add a background square behind the pillars
                                 Tile back = new Tile();
                                 back.Position = new Vector2(
-                                    x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                                    x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                                 back.TileType = BackgroundTile2;
                                 back.Alpha = 255;
                                 backgroundTiles.Add(back);
@@ -574,7 +574,7 @@ namespace PeltaTro.Components {
                             // intended location for the tile
                             Tile tile = new Tile();
                             tile.Position = new Vector2(
-                                x * 64 - TileWidth / 2, y * 64 - TileHeight / 2);
+                                x * TileWidth - TileWidth / 2, y * TileHeight - TileHeight / 2);
                             tile.TileType = type;
                             tile.Alpha = (byte) levelTilesAlpha[x, y];
                             backgroundTiles.Add(tile);
@@ -812,7 +812,7 @@ namespace PeltaTro.Components {
                 Rectangle rect = new Rectangle(
                     (int) position.X + (int) Game.CameraOffset.X - TileWidth / 2,
                     (int) position.Y + (int) Game.CameraOffset.Y - TileHeight / 2,
-                    64, 64);
+                    TileWidth, TileHeight);
                 Game.SpriteBatch.Draw(tileTexture, rect, srcRects[BreakTile],
                     tintColorAlpha);
             }
@@ -823,7 +823,7 @@ namespace PeltaTro.Components {
                 Rectangle rect = new Rectangle(
                     (int) position.X + (int) Game.CameraOffset.X - TileWidth / 2,
                     (int) position.Y + (int) Game.CameraOffset.Y - TileHeight / 2,
-                    64, 64);
+                    TileWidth, TileHeight);
                 Game.SpriteBatch.Draw(tileTexture, rect, srcRects[BreakTile], tile);
             }
 
